@@ -1,0 +1,10 @@
+using System;
+
+/**
+ * Utils.cs - helpers for the converter, none needed yet.
+ * */
+
+public class Utils
+{
+
+}
