@@ -130,13 +130,11 @@ public class JobTests
                     for (int y = 0; y < height; y++)
                     {
                         p++; // packet count, unused in FLC
-                        for (int x = 0; x < width; )
+                        // encode_rle writes repeat packets only: count, value
+                        for (int x = 0; x < width; p += 2)
                         {
-                            int run = (sbyte)flc[p++];
-                            for (int k = 0; k < Math.Abs(run); k++)
-                                pixels[y * width + x++] = run > 0 ? flc[p] : flc[p++];
-                            if (run > 0)
-                                p++;
+                            for (int k = 0; k < flc[p]; k++)
+                                pixels[y * width + x++] = flc[p + 1];
                         }
                     }
                 }
