@@ -350,6 +350,10 @@ class Avi2flc
                                 input.Seek(sz, SeekOrigin.Current);
                                 break;
                         }
+
+                        // chunks of odd size are padded to an even length
+                        if (sz % 2 == 1)
+                            input.Seek(1, SeekOrigin.Current);
                     }
 
                     if (sz == 0)

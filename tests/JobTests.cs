@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using Xunit;
 
 // Main keeps static state and the tests redirect the console.
@@ -24,7 +25,9 @@ public class JobTests
         Console.SetOut(text);
         try
         {
-            typeof(Flc).Assembly.EntryPoint.Invoke(null, new object[] { args });
+            // a parse that loses its place can loop for ever: fail instead
+            Task job = Task.Run(() => typeof(Flc).Assembly.EntryPoint.Invoke(null, new object[] { args }));
+            Assert.True(job.Wait(TimeSpan.FromSeconds(30)), "no end after 30 s");
         }
         finally
         {
@@ -46,7 +49,7 @@ public class JobTests
         return m.ToArray();
     }
 
-    // RIFF AVI: hdrl (avih, strl with strh and strf), movi with one chunk a frame; scale 1, rate 8
+    // RIFF AVI: hdrl (avih, strl with strh, strf and a stream name), movi with one chunk a frame; scale 1, rate 8
     private static string avi(string name, string handler, int width, int height, int depth, params byte[][] frames)
     {
         byte[] avih = new byte[56];
@@ -65,7 +68,8 @@ public class JobTests
         for (int i = 0; i < frames.Length; i++)
             movi[i + 1] = chunk("00db", frames[i]);
         byte[] hdrl = chunk("LIST", Encoding.ASCII.GetBytes("hdrl"), chunk("avih", avih),
-            chunk("LIST", Encoding.ASCII.GetBytes("strl"), chunk("strh", strh), chunk("strf", strf)));
+            chunk("LIST", Encoding.ASCII.GetBytes("strl"), chunk("strh", strh), chunk("strf", strf),
+                chunk("strn", Encoding.ASCII.GetBytes("video")), new byte[1])); // odd size, padded
         string path = Path.Combine(dir, name + ".avi");
         File.WriteAllBytes(path, chunk("RIFF", Encoding.ASCII.GetBytes("AVI "), hdrl, chunk("LIST", movi)));
         return path;
