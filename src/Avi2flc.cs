@@ -259,7 +259,7 @@ class Avi2flc
                 int height = 0;
                 int depth = 0;
 
-                Stream input = File.OpenRead(file);
+                using Stream input = File.OpenRead(file);
 
                 bool iamdone = false;
                 int sz = 0;
@@ -436,7 +436,7 @@ class Avi2flc
                         ploop[3] = 0;
 
                         // SAVE FILE
-                        Stream output = File.Create(outfile);
+                        using Stream output = File.Create(outfile);
                         Console.WriteLine("Saving as {0}", outfile);
                         output.Write(head, 0, head.Length);
 
