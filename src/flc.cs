@@ -25,18 +25,18 @@ public class Flc
     public int encode_rle(byte[] pix, byte[] outdata, int width, int height)
     {
         int outpos = 0;
-        int iamzero = 0;
+        int inpos = 0;
 
         for (int y = 0; y < height; y++)
         {
             int scount = 0;
             int spos = outpos;
             outpos++;
-            byte cbyte = pix[iamzero++];
+            byte cbyte = pix[inpos++];
             byte bcount = 1;
             for (int xi = 1; xi < width; xi++)
             {
-                if (pix[iamzero] == cbyte && bcount < 126)
+                if (pix[inpos] == cbyte && bcount < 126)
                 {
                     bcount++;
                 }
@@ -45,7 +45,7 @@ public class Flc
                     outdata[outpos++] = bcount;
                     outdata[outpos++] = cbyte;
                     scount++;
-                    cbyte = pix[iamzero];
+                    cbyte = pix[inpos];
                     bcount = 1;
                 }
 
@@ -54,7 +54,7 @@ public class Flc
                     return -1; // bail out if too big
                 }
 
-                iamzero++;
+                inpos++;
 
             }
             // last block in line
