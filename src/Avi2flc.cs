@@ -382,7 +382,7 @@ class Avi2flc
                 {
                     byte[] head = new byte[128];
                     byte[] framehead = new byte[16];
-                    byte[] pal = new byte[6];
+                    byte[] chunkhead = new byte[6];
                     byte[] ploop = new byte[4];
                     byte[] palette = new byte[768];
 
@@ -441,8 +441,8 @@ class Avi2flc
                         output.Write(head, 0, head.Length);
 
                         // BUFFERS
-                        byte[] col = new byte[width * height];
-                        byte[] tmp2 = new byte[1];
+                        byte[] encoded = new byte[width * height];
+                        byte[] firstframe = new byte[1];
 
                         // ENCODERS
                         Msvc msvc = new Msvc();
@@ -450,7 +450,7 @@ class Avi2flc
                         Utils util = new Utils();
 
                         byte[] frhead = new byte[8];
-                        byte[] data1 = new byte[1];
+                        byte[] data = new byte[1];
 
                         bmp = new byte[width * height * 3];
                         frame = new byte[width * height];
@@ -466,17 +466,17 @@ class Avi2flc
                                     throw new InvalidDataException("Invalid frame chunk size " + sz);
 
                                 // frame data buffer
-                                if (sz != data1.Length)
+                                if (sz != data.Length)
                                 {
-                                    data1 = new byte[sz];
+                                    data = new byte[sz];
                                 }
-                                input.Read(data1, 0, data1.Length);
+                                input.Read(data, 0, data.Length);
 
                                 // buffer first frame, if we have 1 less in the file
                                 if (i == 0)
                                 {
-                                    tmp2 = new byte[data1.Length];
-                                    Array.Copy(data1, tmp2, data1.Length);
+                                    firstframe = new byte[data.Length];
+                                    Array.Copy(data, firstframe, data.Length);
                                 }
                             }
                             else
@@ -484,15 +484,15 @@ class Avi2flc
 
                                 // the last frame is frame0 for the loop
                                 if (debug) Console.WriteLine("Ring/Loop Frame:");
-                                data1 = new byte[tmp2.Length];
-                                Array.Copy(tmp2, data1, tmp2.Length);
+                                data = new byte[firstframe.Length];
+                                Array.Copy(firstframe, data, firstframe.Length);
                             }
 
                             // TO FRAME
                             switch (format)
                             {
                                 case "DIB ":
-                                    Array.Copy(data1, bmp, Math.Min(data1.Length, bmp.Length));
+                                    Array.Copy(data, bmp, Math.Min(data.Length, bmp.Length));
                                     if (best)
                                     {
                                         optpalette(width, height, depth);
@@ -502,7 +502,7 @@ class Avi2flc
                                         convert(width, height, depth);
                                     break;
                                 case "MSVC":
-                                    msvc.decode(data1, frame, width, height);
+                                    msvc.decode(data, frame, width, height);
                                     break;
                                 default:
                                     break;
@@ -513,18 +513,18 @@ class Avi2flc
                             byte hdrID;
                             if (i > 0)
                             {
-                                encsz = flc.encode_rle(frame, col, width, height);
+                                encsz = flc.encode_rle(frame, encoded, width, height);
                                 hdrID = 15; // RLE
                                 if (encsz < 0)
                                 {
-                                    flc.encode_copy(frame, col);
+                                    flc.encode_copy(frame, encoded);
                                     encsz = width * height;
                                     hdrID = 16; // COPY
                                 }
                             }
                             else
                             {
-                                flc.encode_copy(frame, col);
+                                flc.encode_copy(frame, encoded);
                                 encsz = width * height;
                                 hdrID = 16; // COPY
                             }
@@ -539,7 +539,7 @@ class Avi2flc
                             {
 
                                 // FLC frame header
-                                sz = 26 + palette.Length + pal.Length + encsz; //HDR + PAL HDR + PAL + FRAME
+                                sz = 26 + palette.Length + chunkhead.Length + encsz; //HDR + PAL HDR + PAL + FRAME
                                 framehead[3] = (byte)((sz >> 24) & 0xFF);
                                 framehead[2] = (byte)((sz >> 16) & 0xFF);
                                 framehead[1] = (byte)((sz >> 8) & 0xFF);
@@ -554,13 +554,13 @@ class Avi2flc
 
                                 // COL CHUNK
                                 sz = 10 + palette.Length;
-                                pal[0] = (byte)(sz & 0xFF);
-                                pal[1] = (byte)((sz >> 8) & 0xFF);
-                                pal[2] = (byte)((sz >> 16) & 0xFF);
-                                pal[3] = (byte)((sz >> 24) & 0xFF);
+                                chunkhead[0] = (byte)(sz & 0xFF);
+                                chunkhead[1] = (byte)((sz >> 8) & 0xFF);
+                                chunkhead[2] = (byte)((sz >> 16) & 0xFF);
+                                chunkhead[3] = (byte)((sz >> 24) & 0xFF);
 
-                                pal[4] = 4;
-                                pal[5] = 0;
+                                chunkhead[4] = 4;
+                                chunkhead[5] = 0;
 
                                 int ptr = 0;
                                 for (int p = 0; p < 256; p++)
@@ -571,7 +571,7 @@ class Avi2flc
                                     ptr += 3;
                                 }
 
-                                output.Write(pal, 0, pal.Length);
+                                output.Write(chunkhead, 0, chunkhead.Length);
                                 output.Write(ploop, 0, ploop.Length);
                                 output.Write(palette, 0, palette.Length);
                             }
@@ -595,16 +595,16 @@ class Avi2flc
 
                             // FRAME CHUNK
                             sz = 6 + encsz;
-                            pal[0] = (byte)(sz & 0xFF);
-                            pal[1] = (byte)((sz >> 8) & 0xFF);
-                            pal[2] = (byte)((sz >> 16) & 0xFF);
-                            pal[3] = (byte)((sz >> 24) & 0xFF);
+                            chunkhead[0] = (byte)(sz & 0xFF);
+                            chunkhead[1] = (byte)((sz >> 8) & 0xFF);
+                            chunkhead[2] = (byte)((sz >> 16) & 0xFF);
+                            chunkhead[3] = (byte)((sz >> 24) & 0xFF);
 
-                            pal[4] = hdrID;
-                            pal[5] = 0;
+                            chunkhead[4] = hdrID;
+                            chunkhead[5] = 0;
 
-                            output.Write(pal, 0, pal.Length);
-                            output.Write(col, 0, encsz);
+                            output.Write(chunkhead, 0, chunkhead.Length);
+                            output.Write(encoded, 0, encsz);
                         }
 
                         output.Close();
@@ -615,21 +615,21 @@ class Avi2flc
                         UInt32 fsize = (uint)info.Length;                        
 
                         // Define the DWORD 
-                        byte[] _bLazyD = new Byte[4];
+                        byte[] dword = new Byte[4];
 
                         // store in array in little endian order
-                        _bLazyD[0] = (byte)(fsize & 0x000000ff);
-                        _bLazyD[1] = (byte)((fsize >> 8) & 0x000000ff);
-                        _bLazyD[2] = (byte)((fsize >> 16) & 0x000000ff);
-                        _bLazyD[3] = (byte)((fsize >> 24) & 0x000000ff);
+                        dword[0] = (byte)(fsize & 0x000000ff);
+                        dword[1] = (byte)((fsize >> 8) & 0x000000ff);
+                        dword[2] = (byte)((fsize >> 16) & 0x000000ff);
+                        dword[3] = (byte)((fsize >> 24) & 0x000000ff);
 
                         // write the DWORD
                         using (FileStream fs = new FileStream(outfile, FileMode.Open))
                         {
                             int ctr;
-                            for (ctr = 0; ctr < _bLazyD.Length; ctr++)
+                            for (ctr = 0; ctr < dword.Length; ctr++)
                             {
-                                fs.WriteByte(_bLazyD[ctr]);
+                                fs.WriteByte(dword[ctr]);
                             }
                         }
 
