@@ -52,15 +52,14 @@ class Avi2flc
 
             for (int x = 0; x < w; x++)
             {
-                byte b = (byte)((((bmp[pos + 0] & 255) >> 6)));
-                byte g = (byte)((((bmp[pos + 1] & 255) >> 5)));
-                byte r = (byte)((((bmp[pos + 2] & 255) >> 5)));
+                byte b = (byte)(bmp[pos + 0] >> 6);
+                byte g = (byte)(bmp[pos + 1] >> 5);
+                byte r = (byte)(bmp[pos + 2] >> 5);
 
                 byte r2 = (byte)((r & 7) << 5);
                 byte g2 = (byte)((g & 31) << 2);
-                byte b2 = (byte)b;
 
-                frame[ctr] = (byte)(r2 + g2 + b2);
+                frame[ctr] = (byte)(r2 + g2 + b);
 
                 pos += bytes;
                 ctr++;
@@ -191,14 +190,12 @@ class Avi2flc
 
     private static int swp(byte a, byte b, byte c, byte d)
     {
-        int ga = a, gb = b, gc = c, gd = d;
-        return ga + (gb << 8) + (gc << 16) + (gd << 24);
+        return a + (b << 8) + (c << 16) + (d << 24);
     }
 
     private static int byte_swap(byte a, byte b)
     {
-        int ga = a, gb = b;
-        return ga + (gb << 8);
+        return a + (b << 8);
     }
 
     private static void Main(string[] args)
@@ -245,7 +242,6 @@ class Avi2flc
             // get the framecount and speed
             try
             {
-                byte[] header = new byte[4];
                 byte[] list_hdr = new byte[8];
                 byte[] sub_hdr = new byte[4];
                 byte[] avih = new byte[56];
